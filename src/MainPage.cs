@@ -167,7 +167,7 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
         });
         ReminderPlanner.Schedule(1200);
         BadgeService.Refresh(DateTime.Now, allowDialog: false);
-        _ = SoundService.PreloadAsync("celebrate.wav");
+        _ = SoundService.PreloadAsync(new[] { "celebrate.wav" });
 
         // This seeds the today state before the first tick. Events that are already today at
         // launch then do not chime as if they had just arrived.

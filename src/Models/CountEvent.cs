@@ -25,7 +25,7 @@ namespace Until.Models
         public string? Holiday { get; set; }                // holiday rule key; when set, the event repeats
         public string? Image { get; set; }
 
-        public CountEvent Clone(bool newId = true)
+        public CountEvent Clone(bool fresh = true)
         {
             // MemberwiseClone is shallow, so Reminders gets its own list and edits to the copy
             // leave the original untouched.
@@ -33,7 +33,7 @@ namespace Until.Models
             c.Reminders = new List<int>(Reminders);
             // A new copy counts as a separate event: it gets a fresh Id, Created set to now, and
             // is unpinned.
-            if (newId) { c.Id = Guid.NewGuid().ToString("N"); c.Created = DateTime.Now; c.Pinned = false; }
+            if (fresh) { c.Id = Guid.NewGuid().ToString("N"); c.Created = DateTime.Now; c.Pinned = false; }
             return c;
         }
     }

@@ -19,7 +19,7 @@ namespace Until.Models
 
             var tiles = new List<TileValue>(6);
             if (mode == UnitsMode.Auto)
-                mode = totalDays >= 365 ? UnitsMode.YearsMonthsDays : UnitsMode.DaysOnly;
+                mode = totalDays >= 365 ? UnitsMode.YearsMonthsDays : UnitsMode.Days;
 
             switch (mode)
             {
@@ -59,7 +59,7 @@ namespace Until.Models
 
         // (from, to) span of a moment — for a future event, the remaining time
         // up to the date; for a past one, [date, now].
-        public static (DateTime From, DateTime To) Span(Moment m, DateTime now) =>
+        public static (DateTime From, DateTime To) Span(this Moment m, DateTime now) =>
             m.Past
                 ? (m.Target, now)
                 : (m.Target.AddSeconds(-Math.Ceiling(m.Remaining.TotalSeconds)), m.Target);
@@ -73,7 +73,7 @@ namespace Until.Models
         }
 
         // Days on the event card: the calendar-day distance to the date.
-        public static int CardDays(Moment m, DateTime now) =>
+        public static int CardDays(this Moment m, DateTime now) =>
             m.Past ? DateMath.CalendarDays(m.Target, now) : DateMath.CalendarDays(now, m.Target);
 
         public static int DayNumber(Moment m, DateTime now, bool dayOne) =>

@@ -119,7 +119,7 @@ public static class DateMath
     static DateTime EndOfOccurrence(CountEvent e, DateTime occ) =>
         e.AllDay ? occ.Date.AddDays(1) : occ.AddHours(1);
 
-    public static Moment At(CountEvent e, DateTime now)
+    public static Moment At(this CountEvent e, DateTime now)
     {
         var occ = CurrentOrNext(e, now);
         var start = Start(e, occ);

@@ -1,5 +1,6 @@
 using System.Globalization;
 using Microsoft.Maui.Controls.Shapes;
+using Microsoft.Maui.Layouts;
 using Until.Models;
 using Until.Services;
 

@@ -11,7 +11,7 @@ using global::Microsoft.Maui.Graphics;
 using global::Microsoft.Maui.Layouts;
 using Until.Models;
 using Until.Services;
-using L = Until.Services.Localization;
+using L = Until.L;
 
 /// <summary>
 /// Counting view of one event: banner, tiles, figures, history and quick actions. Every value is
@@ -481,7 +481,7 @@ public sealed class DetailOverlay : Overlay
             var x = marks[i];
             var index = x.Kind switch
             {
-                MilestoneKind.Dminus => L.F("MS_DMINUS", x.N),
+                MilestoneKind.DMinus => L.F("MS_DMINUS", x.N),
                 MilestoneKind.Halfway => L.T("MS_HALFWAY"),
                 _ => L.F("MS_NTH_DAY", Fmt.Ordinal(x.N)),
             };

@@ -193,8 +193,8 @@ public sealed class EditorOverlay : Overlay
             if (_loading) return;
             // The birth year is filled in from the date only when the field is empty and the date
             // lies in an earlier year.
-            if (v && string.IsNullOrWhiteSpace(_sinceYear.Text) && _date.Date.Year < DateTime.Today.Year)
-                _sinceYear.Text = _date.Date.Year.ToString(CultureInfo.InvariantCulture);
+            if (v && string.IsNullOrWhiteSpace(_sinceYear.Text) && _date.Date.Value.Year < DateTime.Today.Year)
+                _sinceYear.Text = _date.Date.Value.Year.ToString(CultureInfo.InvariantCulture);
             _sinceRow.IsVisible = v;
             UpdatePreview();
         }, out _showAge));
@@ -320,8 +320,8 @@ public sealed class EditorOverlay : Overlay
             // The DatePicker only accepts dates between 1900 and 2200, so a stored date outside
             // that range is clamped for display only. The draft keeps its own value until Compose
             // rebuilds it.
-            if (date < _date.MinimumDate) date = _date.MinimumDate;
-            if (date > _date.MaximumDate) date = _date.MaximumDate;
+            if (date < _date.MinimumDate) date = _date.MinimumDate.Value;
+            if (date > _date.MaximumDate) date = _date.MaximumDate.Value;
             _date.Date = date.Date;
             _allDay.IsToggled = d.AllDay;
             // An all-day counter has no time of its own. 09:00 is offered as the starting time if
@@ -353,7 +353,7 @@ public sealed class EditorOverlay : Overlay
         // A date chosen by hand detaches the counter from a holiday, so RefreshChips no longer
         // shows Yearly because of the holiday.
         _draft.Holiday = null;
-        var d = _date.Date;
+        var d = _date.Date.Value;
         // Only dates in an earlier year trigger this. A birthday this year or later keeps its
         // repeat and its age setting.
         if (_draft.Category is Category.Birthday or Category.Anniversary && d.Year < DateTime.Today.Year)
@@ -431,7 +431,7 @@ public sealed class EditorOverlay : Overlay
             // A counter tied to a holiday already repeats yearly through the holiday, so Repeat is
             // left alone in that case.
             if (_draft.Repeat == Repeat.None && string.IsNullOrEmpty(_draft.Holiday)) _draft.Repeat = Repeat.Yearly;
-            if (!_showAge.IsToggled && _date.Date.Year < DateTime.Today.Year) _showAge.IsToggled = true;
+            if (!_showAge.IsToggled && _date.Date.Value.Year < DateTime.Today.Year) _showAge.IsToggled = true;
         }
         RefreshChips(); UpdatePreview();
     }
@@ -617,9 +617,9 @@ public sealed class EditorOverlay : Overlay
         var d = _draft.Clone(fresh: false);
         d.Title = (_title.Text ?? "").Trim();
         d.AllDay = _allDay.IsToggled;
-        var day = _date.Date.Date;
+        var day = _date.Date.Value.Date;
         // Seconds are dropped; only hours and minutes from the picker count.
-        d.Date = d.AllDay ? day : day.Add(new TimeSpan(_time.Time.Hours, _time.Time.Minutes, 0));
+        d.Date = d.AllDay ? day : day.Add(new TimeSpan(_time.Time.Value.Hours, _time.Time.Value.Minutes, 0));
         d.Note = (_note.Text ?? "").Trim();
         d.SinceYear = null;
         if (_showAge.IsToggled)

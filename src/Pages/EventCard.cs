@@ -264,12 +264,12 @@ public static class EventText
             if (days >= 2 && L.PSplit("REL_IN_DAYS", days) is { } split)
             {
                 var full = L.P("REL_IN_DAYS", days);
-                prefix = split.P;
+                prefix = split.Prefix;
                 // The number is what remains of the full phrase after cutting the prefix's length
                 // from the front and the caption's length from the back; for "in 12 days" with
                 // prefix "in " and caption " days" that leaves "12".
-                main = full[split.P.Length..(full.Length - split.C.Length)];
-                caption = split.C.Trim();
+                main = full[split.Prefix.Length..(full.Length - split.Suffix.Length)];
+                caption = split.Suffix.Trim();
             }
             else
             {

@@ -70,7 +70,7 @@ public sealed class MiniOverlay : Grid, IModalLayer
 
         // The countdown (tiles, or TODAY!), then the date text under it.
         var center = new Grid { VerticalOptions = LayoutOptions.Center };
-        _tiles = new TileRow("Mini_", unit: 28, pitch: 10, minWidth: 58, arcs: true);
+        _tiles = new TileRow("Mini_", 28, 10, 58, true);
         center.Add(_tiles);
         _today = new Label
         {

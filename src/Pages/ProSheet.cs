@@ -56,7 +56,7 @@ public sealed class ProSheet : Overlay
         _tagline = new Label { FontSize = 14, TextColor = Theme.OnGradientMuted, LineBreakMode = LineBreakMode.TailTruncation };
         brand.Add(_tagline);
         head.Add(brand);
-        _close = Ui.Icon("Pro_Close", "\uE711", L.T("ACT_CLOSE") + " (Esc)", Close, filled: true);
+        _close = Ui.Icon("Pro_Close", "\uE711", L.T("ACT_CLOSE") + " (Esc)", Close, glass: true);
         _close.HorizontalOptions = LayoutOptions.End; _close.VerticalOptions = LayoutOptions.Start;
         _close.Margin = new Thickness(0, -10, -10, 0);
         head.Add(_close);

@@ -49,7 +49,7 @@ public sealed class Rail : Grid
             Padding = new(4, 0, 0, 18),
             Children = { _mark, _name },
         };
-        Add(_header, 0, 0);
+        this.Add(_header, 0, 0);
 
         VerticalStackLayout column = new() { Spacing = 4 };
         (string Key, string Glyph, string Tag)[] nav =
@@ -68,14 +68,14 @@ public sealed class Rail : Grid
             _items[captured] = item;
             column.Add(item.Root);
         }
-        Add(new ScrollView { Content = column, VerticalScrollBarVisibility = ScrollBarVisibility.Never }, 0, 1);
+        this.Add(new ScrollView { Content = column, VerticalScrollBarVisibility = ScrollBarVisibility.Never }, 0, 1);
 
         // Pro lives outside _items, so SetActive never highlights it; "pro" as a key has no effect
         // there.
         _pro = MakeItem("Nav_Pro", "\uE735", ProText(), openPro);
         _pro.Key = "pro";
         _pro.Glyph.TextColor = Theme.ProGold;
-        Add(_pro.Root, 0, 2);
+        this.Add(_pro.Root, 0, 2);
         _pro.Root.Margin = new(0, 8, 0, 0);
     }
 

@@ -101,7 +101,7 @@ public sealed class SettingsView : ContentView
             // saves the minutes and reschedules reminders.
             if (e.PropertyName != nameof(TimePicker.Time) || !_ready) return;
             // Time is taken as whole minutes since midnight, e.g. 08:30 is stored as 510.
-            Ui.Safe(() => { Settings.RemTime = (int)_remTime.Time.TotalMinutes; ReminderPlanner.Schedule(700); });
+            Ui.Safe(() => { Settings.RemTime = (int)_remTime.Time.Value.TotalMinutes; ReminderPlanner.Schedule(700); });
         };
         _timeRow.Add(_remTime, 1, 0);
         rem.Add(_timeRow);

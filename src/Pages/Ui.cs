@@ -17,11 +17,11 @@ public static class Ui
     /// </summary>
     private static DateTime _lastInvokedAt;
 
-    public static Label Text(string text, double size = 14, Color? color = null, bool bold = false, string? id = null)
+    public static Label Text(string text, double size = 14, Color? color = null, bool bold = false, string? automationId = null)
     {
         var l = new Label { Text = text, FontSize = size, TextColor = color ?? Theme.Text };
         if (bold) l.FontAttributes = FontAttributes.Bold;
-        if (id != null) l.AutomationId = id;
+        if (automationId != null) l.AutomationId = automationId;
         return l;
     }
 
@@ -29,7 +29,7 @@ public static class Ui
     /// The style is resolved by name through Theme.S at construction; changing the resource later
     /// does not reach labels already built.
     /// </summary>
-    public static Label Styled(string style, string text, string? id = null)
+    public static Label Styled(string style, string text = "", string? id = null)
     {
         var l = new Label { Text = text, Style = Theme.S(style) };
         if (id != null) l.AutomationId = id;
@@ -163,7 +163,7 @@ public static class Ui
     /// <paramref name="badge"/> comes back as the overlaid pill itself.
     /// The button's right padding reserves room for the pill while it is
     /// visible and follows its measured width.</summary>
-    public static Grid WithProBadge(Button button, out Border badge)
+    public static Grid WithProBadge(this Button button, out Border badge)
     {
         var chip = ProChip();
         // End alignment places the pill over the button's right edge inside the shared grid cell.
@@ -293,8 +293,8 @@ public static class Ui
 
     /// <summary>Wrapping flow: children that do not fit continue on the next
     /// line instead of overflowing at large text scales.</summary>
-    public static WrapLayout Wrap(double spacing = 8, double lineSpacing = 8, bool center = false) =>
-        new() { Spacing = spacing, LineSpacing = lineSpacing, Center = center };
+    public static WrapLayout Wrap(double spacing = 8, double lineSpacing = 8, bool centered = false) =>
+        new() { Spacing = spacing, LineSpacing = lineSpacing, Center = centered };
 
     /// <summary>Horizontal flow that wraps for text-scale safety yet sizes to
     /// its own content, so a row of fixed-size chips stays hugging instead of
@@ -309,7 +309,7 @@ public static class Ui
     /// <summary>
     /// Returns the view it adds so a caller can add and keep a reference in one expression.
     /// </summary>
-    public static T AddTo<T>(WrapLayout wrap, T view) where T : View
+    public static T AddTo<T>(this WrapLayout wrap, T view) where T : View
     {
         wrap.Add(view);
         return view;
@@ -361,6 +361,20 @@ public static class Ui
                 },
             });
         }
+    }
+
+    /// <summary>Runs <paramref name="action"/> on the object and returns it, for fluent setup.</summary>
+    public static T Tap<T>(this T target, Action<T> action)
+    {
+        action(target);
+        return target;
+    }
+
+    /// <summary>Centers the view horizontally and returns it.</summary>
+    public static T Center<T>(this T view) where T : View
+    {
+        view.HorizontalOptions = LayoutOptions.Center;
+        return view;
     }
 
     /// <summary>Runs a UI action and swallows any exception.</summary>

@@ -18,7 +18,7 @@ public sealed class WebStoreService : IStoreService
     /// <summary>
     /// Never reports ok, since payment happens on the web; the user activates a key afterwards.
     /// </summary>
-    public async Task<(bool ok, string info)> PurchaseProAsync()
+    public async Task<(bool ok, string message)> PurchaseProAsync()
     {
         try
         {
