@@ -63,7 +63,8 @@ public sealed class HeadlessApp
         _window.Handler = new WindowHandler(context);
         _window.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(Window.Page)) Realize();
+            // A new page is realized once the window has taken it as its child.
+            if (e.PropertyName == nameof(Window.Page)) _dispatcher.Dispatch(Realize);
         };
         Realize();
         ((IWindow)_window).Created();
@@ -108,7 +109,7 @@ public sealed class HeadlessApp
     }
 
     /// Runs the app's queued work, then lays the page out again.
-    public void Settle(int milliseconds = 100)
+    public void Settle(int milliseconds = 200)
     {
         _dispatcher.Run(TimeSpan.FromMilliseconds(milliseconds));
         Layout();
