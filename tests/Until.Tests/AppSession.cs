@@ -53,6 +53,17 @@ public sealed class AppSession : IDisposable
         Host.Click("Ed_Save");
     }
 
+    /// Lets the app run until the condition holds, for work it does in the background.
+    public bool WaitFor(Func<bool> condition, int milliseconds = 5000)
+    {
+        for (int waited = 0; !condition(); waited += 100)
+        {
+            if (waited >= milliseconds) return false;
+            Host.Wait(100);
+        }
+        return true;
+    }
+
     /// Closes the app; the data folder stays for a restart.
     public void Quit() => Host.Stop();
 

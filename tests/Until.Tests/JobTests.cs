@@ -256,11 +256,11 @@ public class JobTests
         var e = Event("Trip", Today.AddDays(7));
         e.Reminders = new List<int> { 0 };
         using var s = new AppSession(e);
-        s.Host.Wait(1400);
+        Assert.True(s.WaitFor(() => s.Host.Notifications.ScheduledCount == 1));
         Assert.Equal(Today.AddDays(7).AddHours(9), s.Host.Notifications.Scheduled.Single().When.DateTime);
         s.Host.Click("Nav_Settings");
         s.Host.Time("St_RemTime", new TimeSpan(7, 30, 0));
-        s.Host.Wait(900);
+        Assert.True(s.WaitFor(() => s.Host.Notifications.Scheduled.Single().When.Hour == 7));
         Assert.Equal(Today.AddDays(7).AddHours(7.5), s.Host.Notifications.Scheduled.Single().When.DateTime);
 
         s.Host.Click("St_TestNotif");
@@ -376,14 +376,14 @@ public class JobTests
         var e = Event("Call", DateTime.Now.AddDays(1).AddSeconds(3), allDay: false);
         e.Reminders = new List<int> { 1440, 0 };
         using var s = new AppSession(e);
-        s.Host.Wait(1400);
-        var item = Assert.Single(s.Host.Notifications.Scheduled.Where(r => r.EventId == e.Id && r.Body.StartsWith("Tomorrow")));
-        s.Host.Wait(3500);
-        Assert.Contains("notification: 📅 Call | Tomorrow", s.Output);
+        Assert.True(s.WaitFor(() => s.Host.Notifications.ScheduledCount > 0));
+        var item = Assert.Single(s.Host.Notifications.Scheduled);
+        Assert.Equal((e.Id, "📅 Call"), (item.EventId, item.Title));
+        Assert.StartsWith("Tomorrow", item.Body);
+        Assert.True(s.WaitFor(() => s.Output.Contains("notification: 📅 Call | Tomorrow")));
         s.Host.Activate(1);
         Assert.Contains("sheet: detail", s.Screen);
         Assert.Equal("Call", s.Text("Dt_Title"));
-        _ = item;
     }
 
     [Fact]
@@ -400,7 +400,7 @@ public class JobTests
     public void ArrivalChimesAndToasts()
     {
         using var s = new AppSession(Event("Launch", DateTime.Now.AddSeconds(2), allDay: false));
-        s.Host.Wait(3000);
+        Assert.True(s.WaitFor(() => s.Output.Contains("sound: ")));
         Assert.Contains("sound: 500 ms at volume 0.8", s.Output);
         Assert.Equal("📅 Launch has arrived!", s.Text("Toast_Text"));
     }
