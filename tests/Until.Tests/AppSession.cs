@@ -64,9 +64,6 @@ public sealed class AppSession : IDisposable
         return true;
     }
 
-    /// Closes the app; the data folder stays for a restart.
-    public void Quit() => Host.Stop();
-
     public void Dispose()
     {
         Host.Stop();

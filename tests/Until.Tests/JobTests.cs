@@ -412,7 +412,7 @@ public class JobTests
         Assert.True(s.Host.Key("N", ctrl: true));
         Assert.Contains("sheet: editor", s.Screen);
         s.Host.Type("Ed_Title", "Keys");
-        Assert.False(s.Host.Key("N", ctrl: true, typing: true) && s.Host.OpenSheets.Count > 1);
+        Assert.False(s.Host.Key("N", ctrl: true, typing: true));
         s.Host.Key("S", ctrl: true, typing: true);
         Assert.Contains("Keys", s.EventsJson);
         s.Host.Key("Number2", ctrl: true);

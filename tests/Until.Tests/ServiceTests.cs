@@ -105,7 +105,7 @@ public class LocalizationTests
         }
         finally { L.SetLanguage("en"); }
         Assert.Equal("fr", L.Resolve("fr"));
-        Assert.Equal("en", L.Resolve("FR") == "FR" ? "wrong" : "en");
+        Assert.NotEqual("FR", L.Resolve("FR"));
         Assert.Equal("zh-tw", L.FromCulture(new System.Globalization.CultureInfo("zh-HK")));
         Assert.Equal("no", L.FromCulture(new System.Globalization.CultureInfo("nb-NO")));
     }
