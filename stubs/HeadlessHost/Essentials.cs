@@ -101,9 +101,7 @@ sealed class JsonPreferences : IPreferences
         lock (_gate)
         {
             if (value is null) _values.Remove(Key(key, sharedName));
-            else _values[Key(key, sharedName)] = value is DateTime d
-                ? JsonValue.Create(d.ToBinary())
-                : JsonSerializer.SerializeToNode(value);
+            else _values[Key(key, sharedName)] = JsonSerializer.SerializeToNode(value);
             Save();
         }
     }
@@ -113,11 +111,7 @@ sealed class JsonPreferences : IPreferences
         lock (_gate)
         {
             if (!_values.TryGetPropertyValue(Key(key, sharedName), out var node) || node is null) return defaultValue;
-            try
-            {
-                if (typeof(T) == typeof(DateTime)) return (T)(object)DateTime.FromBinary(node.GetValue<long>());
-                return node.Deserialize<T>() ?? defaultValue;
-            }
+            try { return node.Deserialize<T>() ?? defaultValue; }
             catch { return defaultValue; }
         }
     }

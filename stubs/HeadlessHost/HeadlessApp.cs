@@ -109,7 +109,7 @@ public sealed class HeadlessApp
     }
 
     /// Runs the app's queued work, then lays the page out again.
-    public void Settle(int milliseconds = 200)
+    void Settle(int milliseconds = 200)
     {
         _dispatcher.Run(TimeSpan.FromMilliseconds(milliseconds));
         Layout();
@@ -121,8 +121,6 @@ public sealed class HeadlessApp
     public void Resize(double width, double height)
     {
         ((IWindow)Window).FrameChanged(new Rect(Window.X, Window.Y, width, height));
-        Window.Width = width;
-        Window.Height = height;
         Settle();
     }
 
