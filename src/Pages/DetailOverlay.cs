@@ -312,7 +312,7 @@ public sealed class DetailOverlay : Overlay
         // so the stored instance is not mutated in place.
         var cur = _e == null ? null : EventStore.Find(_e.Id);
         if (cur == null) return;
-        var next = cur.Clone(); next.Pinned = !cur.Pinned;
+        var next = cur.Clone(fresh: false); next.Pinned = !cur.Pinned;
         EventStore.Update(next);
         Host.Toast(next.Pinned ? L.T("TOAST_PINNED") : L.T("TOAST_UNPINNED"));
     }

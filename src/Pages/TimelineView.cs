@@ -53,7 +53,7 @@ public sealed class TimelineView : ContentView
                 // All-day events are placed at midnight, so sorting and the month grouping ignore
                 // any stored time of day.
                 var when = e.AllDay ? occ[i].Date : occ[i];
-                if (when > until) break;
+                if (when >= until) break;
                 // Only the last of the capped daily rows, and only when a further occurrence
                 // exists, is marked Continues and labelled as going on.
                 rows.Add(new Row(e, when, false, daily && i == cap - 1 && occ.Count > cap));

@@ -3,8 +3,9 @@ using Microsoft.Maui.ApplicationModel;
 namespace Until.Services;
 
 /// <summary>
-/// A reminder notification the user activated: the platform hands over its event id, and the
-/// page opens that countdown. An id that arrives before a page listens waits for TakePending.
+/// A reminder notification the user activated: the platform hands over its event id, the window
+/// comes to the front, and the page opens that countdown. An id that arrives before a page
+/// listens waits for TakePending.
 /// </summary>
 public static class Activation
 {
@@ -17,6 +18,7 @@ public static class Activation
     {
         MainThread.BeginInvokeOnMainThread(() =>
         {
+            PlatformBridge.Current.BringToFront();
             if (OpenRequested is { } open) open(eventId);
             else _pending = eventId;
         });

@@ -40,6 +40,7 @@ public sealed class AppSession : IDisposable
     public string Output => _out.ToString();
     public string Screen => Host.Screen();
     public string EventsJson => File.ReadAllText(Path.Combine(Data, EventStore.FileName));
+    public List<CountEvent> Stored => JsonSerializer.Deserialize<List<CountEvent>>(EventsJson, JsonStore.Options)!;
 
     /// The test's own unlock, after the launch settlement has run.
     public void Pro() => Preferences.Default.Set("is_pro", true);

@@ -146,10 +146,12 @@ public class JobTests
         using var s = new AppSession(Event("Trip", Today.AddDays(7)));
         s.Host.Click("Card_Open_0");
         s.Host.Click("Dt_Pin");
-        Assert.Contains("\"Pinned\":true", s.EventsJson);
+        Assert.True(Assert.Single(s.Stored).Pinned);
         Assert.Equal("Pinned", s.Text("Toast_Text"));
+        Assert.Contains("[Dt_Pin] Unpin", s.Screen);
         s.Host.Click("Dt_Pin");
-        Assert.Contains("\"Pinned\":false", s.EventsJson);
+        Assert.False(Assert.Single(s.Stored).Pinned);
+        Assert.Contains("[Dt_Pin] Pin", s.Screen);
     }
 
     [Fact]
@@ -202,7 +204,8 @@ public class JobTests
     {
         using var s = new AppSession(
             Event("Soon", Today.AddDays(3)), Event("Later", Today.AddDays(60)),
-            Event("Far", Today.AddDays(200)), Event("Gone", Today.AddDays(-10)));
+            Event("Far", Today.AddDays(200)), Event("Gone", Today.AddDays(-10)),
+            Event("Edge", Today.AddDays(90)), Event("Beyond", Today.AddDays(91)));
         s.Host.Click("Nav_Timeline");
         var screen = s.Screen;
         Assert.Contains(Fmt.MonthYear(Today.AddDays(3)), screen);
@@ -210,6 +213,8 @@ public class JobTests
         Assert.True(screen.IndexOf("Soon") < screen.IndexOf("Later"));
         Assert.DoesNotContain("Far", screen);
         Assert.DoesNotContain("Gone", screen);
+        Assert.Contains("Edge", screen);
+        Assert.DoesNotContain("Beyond", screen);
         Assert.True(s.Host.Has("Tl_More"));
 
         s.Pro();
@@ -373,7 +378,7 @@ public class JobTests
     [Fact]
     public void RemindersReachTheServiceAndANotificationOpensItsCountdown()
     {
-        var e = Event("Call", DateTime.Now.AddDays(1).AddSeconds(3), allDay: false);
+        var e = Event("Call", DateTime.Now.AddDays(1).AddSeconds(6), allDay: false);
         e.Reminders = new List<int> { 1440, 0 };
         using var s = new AppSession(e);
         Assert.True(s.WaitFor(() => s.Host.Notifications.ScheduledCount > 0));
@@ -382,6 +387,7 @@ public class JobTests
         Assert.StartsWith("Tomorrow", item.Body);
         Assert.True(s.WaitFor(() => s.Output.Contains("notification: 📅 Call | Tomorrow")));
         s.Host.Activate(1);
+        Assert.Contains("window: to front", s.Output);
         Assert.Contains("sheet: detail", s.Screen);
         Assert.Equal("Call", s.Text("Dt_Title"));
     }
