@@ -524,7 +524,7 @@ public sealed class CountdownsView : ContentView
             bool lastInRow = i % columns == columns - 1;
             // The bottom margin of CardGap separates rows. Only non-final columns get a right
             // margin.
-            var margin = new Thickness(0, 0, lastInRow ? 0 : CardGap * 0.5, CardGap);
+            var margin = new Thickness(0, 0, lastInRow ? 0 : CardGap, CardGap);
             if (_cardViews[i].Margin != margin) _cardViews[i].Margin = margin;
         }
     }

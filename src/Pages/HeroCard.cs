@@ -47,7 +47,7 @@ public sealed class HeroCard : ContentView
         // The key covers every property baked into the built visual tree, plus the layout mode and
         // the language code; any change to one of these forces a full rebuild, while changes to
         // other fields are picked up by Tick alone.
-        string key = e.Id + "|" + e.Title + "|" + e.Emoji + "|" + e.Gradient + "|" + e.Image + "|" + e.Pinned + "|" + compact + "|" + wide + "|" + L.Code;
+        string key = e.Id + "|" + e.Title + "|" + e.Emoji + "|" + e.Gradient + "|" + e.Image + "|" + e.Pinned + "|" + e.Repeat + "|" + e.Holiday + "|" + compact + "|" + wide + "|" + L.Code;
         // A different instance with an identical key still rebuilds, because the open button's
         // callback and Tick read _event and must point at the object currently shown.
         if (key != _boundKey || !ReferenceEquals(e, _event))

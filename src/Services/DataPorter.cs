@@ -162,13 +162,13 @@ public static class DataPorter
         var list = new List<CountEvent>();
         var lines = Unfold(text);
         Dictionary<string, (string Params, string Value)>? cur = null;
-        int gradient = 0;
+        int gradient = 0, nested = 0;
         foreach (var raw in lines)
         {
             var line = raw.TrimEnd();
             // A new VEVENT discards any unfinished property set, so a missing END does not leak
             // properties into the next event.
-            if (line.Equals("BEGIN:VEVENT", StringComparison.OrdinalIgnoreCase)) { cur = new(StringComparer.OrdinalIgnoreCase); continue; }
+            if (line.Equals("BEGIN:VEVENT", StringComparison.OrdinalIgnoreCase)) { cur = new(StringComparer.OrdinalIgnoreCase); nested = 0; continue; }
             if (line.Equals("END:VEVENT", StringComparison.OrdinalIgnoreCase))
             {
                 if (cur != null)
@@ -189,6 +189,10 @@ public static class DataPorter
                 continue;
             }
             if (cur == null) continue;
+            // A block inside the event, such as a VALARM, has properties of its own, not the event's.
+            if (line.StartsWith("BEGIN:", StringComparison.OrdinalIgnoreCase)) { nested++; continue; }
+            if (line.StartsWith("END:", StringComparison.OrdinalIgnoreCase)) { nested--; continue; }
+            if (nested > 0) continue;
             int colon = IndexOfValueColon(line);
             if (colon <= 0) continue;
             var key = line.Substring(0, colon);
@@ -329,7 +333,7 @@ public static class DataPorter
         }
         // Timed events count as ended one hour after start, matching the one-hour DTEND written on
         // export. All-day events end once their date is before today.
-        bool Ended(DateTime occ) => e.AllDay ? occ.Date < now.Date : occ.AddHours(1) <= now;
+        bool Ended(DateTime occ) => e.AllDay ? occ.Date < now.Date : occ <= now.AddHours(-1);
         // orig stays true only if every BY* part just restates what the start date implies, so the
         // rule can be reduced to the app's plain Repeat value.
         bool orig = true;
@@ -363,6 +367,17 @@ public static class DataPorter
             // COUNT=n means the last occurrence is index n-1. For example, COUNT=3 daily from the
             // 1st ends on the 3rd.
             var final = limit is long n2 ? Nth(n2 - 1) : DateTime.MaxValue;
+            // A weekly rule with n BYDAY weekdays has n occurrences in every 7 days from the start,
+            // so the last one is match (COUNT-1)%n + 1 from the first day of week (COUNT-1)/n. For
+            // example, MO,WE,FR with COUNT=5 from a Monday ends on the second week's Wednesday.
+            var weekdays = freq == Repeat.Weekly && interval == 1 && parts.TryGetValue("BYDAY", out var bd)
+                ? bd.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => Array.IndexOf(WeekdayCodes, x)).Where(x => x >= 0).Distinct().ToList() : [];
+            if (limit is long n3 && weekdays.Count > 1)
+            {
+                final = Nth((n3 - 1) / weekdays.Count);
+                for (long r = (n3 - 1) % weekdays.Count; final != DateTime.MaxValue; final = final.AddDays(1))
+                    if (weekdays.Contains((int)final.DayOfWeek) && r-- == 0) break;
+            }
             // UNTIL only shortens the series. The loop finds the last index whose occurrence is
             // not after UNTIL, capped at 20,000 steps so a far UNTIL with a daily rule stays
             // bounded.
@@ -371,6 +386,9 @@ public static class DataPorter
                 long lo = 0;
                 while (lo < 20000 && Nth(lo + 1) <= ut) lo++;
                 final = Nth(lo);
+                // With several BYDAY weekdays, the later matching days of that week up to UNTIL count too.
+                for (var d = final.AddDays(1); weekdays.Count > 1 && d <= ut && d < Nth(lo + 1); d = d.AddDays(1))
+                    if (weekdays.Contains((int)d.DayOfWeek)) final = d;
             }
             // A finite series whose last occurrence is already over becomes a one-off on that last
             // date. Unfinished finite series fall through and are treated like unbounded ones.
