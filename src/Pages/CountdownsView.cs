@@ -70,7 +70,7 @@ public sealed class CountdownsView : ContentView
         pageTitle.Add(_count);
         _header.Add(pageTitle);
 
-        _newButton = Ui.ActionButton("Cd_New", "\uE710", L.T("NEW_COUNTDOWN"), () => _host.RequestNew(), "PrimaryButton", Colors.White).Tap(b =>
+        _newButton = Ui.ActionButton("Cd_New", Theme.GAdd, L.T("NEW_COUNTDOWN"), () => _host.RequestNew(), "PrimaryButton", Colors.White).Tap(b =>
         {
             ToolTipProperties.SetText(b, L.T("NEW_COUNTDOWN") + " (Ctrl+N)");
             b.VerticalOptions = LayoutOptions.Center;

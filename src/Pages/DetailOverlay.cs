@@ -184,7 +184,7 @@ public sealed class DetailOverlay : Overlay
         // Repeat and anniversary tags under the tiles.
         var meta = Ui.Wrap(8, 8, false);
         var repeatChip = new HorizontalStackLayout { Spacing = 6, VerticalOptions = LayoutOptions.Center };
-        repeatChip.Add(Ui.Glyph("\uE8EE", 13, ink.Muted));
+        repeatChip.Add(Ui.Glyph(Theme.GRepeat, 13, ink.Muted));
         _repeat = new Label
         {
             AutomationId = "Dt_Repeat", FontSize = 13,
@@ -225,18 +225,18 @@ public sealed class DetailOverlay : Overlay
         _body = body;
 
         var bar = Ui.Row(8, 8);
-        Ui.AddTo(bar, Act(Ui.ActionButton("Dt_Edit", "\uE70F", L.T("ACT_EDIT"), () => { if (_e != null) Host.OpenEditor(_e); }, "SecondaryButton")));
-        _pin = Act(Ui.ActionButton("Dt_Pin", e.Pinned ? "\uE77A" : "\uE718", e.Pinned ? L.T("ACT_UNPIN") : L.T("ACT_PIN"), TogglePin, "SecondaryButton"));
+        Ui.AddTo(bar, Act(Ui.ActionButton("Dt_Edit", Theme.GEdit, L.T("ACT_EDIT"), () => { if (_e != null) Host.OpenEditor(_e); }, "SecondaryButton")));
+        _pin = Act(Ui.ActionButton("Dt_Pin", e.Pinned ? Theme.GUnpin : Theme.GPin, e.Pinned ? L.T("ACT_UNPIN") : L.T("ACT_PIN"), TogglePin, "SecondaryButton"));
         Ui.AddTo(bar, _pin);
-        Ui.AddTo(bar, Act(Ui.ActionButton("Dt_Dup", "\uE8C8", L.T("ACT_DUPLICATE"), () => { if (_e != null) Host.Duplicate(_e); }, "SecondaryButton")));
-        Ui.AddTo(bar, Act(Ui.ActionButton("Dt_Copy", "\uE77F", L.T("ACT_COPY"), CopyText, "SecondaryButton")));
-        Ui.AddTo(bar, Act(Ui.ActionButton("Dt_Present", "\uE740", L.T("ACT_PRESENT"), () => { if (_e != null) Host.Present(_e); }, "SecondaryButton")));
+        Ui.AddTo(bar, Act(Ui.ActionButton("Dt_Dup", Theme.GDuplicate, L.T("ACT_DUPLICATE"), () => { if (_e != null) Host.Duplicate(_e); }, "SecondaryButton")));
+        Ui.AddTo(bar, Act(Ui.ActionButton("Dt_Copy", Theme.GCopy, L.T("ACT_COPY"), CopyText, "SecondaryButton")));
+        Ui.AddTo(bar, Act(Ui.ActionButton("Dt_Present", Theme.GFullScreen, L.T("ACT_PRESENT"), () => { if (_e != null) Host.Present(_e); }, "SecondaryButton")));
         // The mini view carries a Pro badge for free users.
-        var miniCell = Ui.WithProBadge(Act(Ui.ActionButton("Dt_Mini", "\uE8A7", L.T("ACT_MINI"), () => { if (_e != null) Host.Mini(_e); }, "SecondaryButton")), out var miniBadge);
+        var miniCell = Ui.WithProBadge(Act(Ui.ActionButton("Dt_Mini", Theme.GMini, L.T("ACT_MINI"), () => { if (_e != null) Host.Mini(_e); }, "SecondaryButton")), out var miniBadge);
         // Free users see the badge. The action itself is bound the same for everyone here.
         miniBadge.IsVisible = !ProManager.IsPro;
         Ui.AddTo(bar, miniCell);
-        Ui.AddTo(bar, Act(Ui.ActionButton("Dt_Delete", "\uE74D", L.T("ACT_DELETE"), () => { if (_e != null) Host.ConfirmDelete(_e); }, "DangerButton", Theme.Danger)));
+        Ui.AddTo(bar, Act(Ui.ActionButton("Dt_Delete", Theme.GDelete, L.T("ACT_DELETE"), () => { if (_e != null) Host.ConfirmDelete(_e); }, "DangerButton", Theme.Danger)));
         body.Add(bar);
 
         var breakdownStack = new VerticalStackLayout { Spacing = 10 };
@@ -287,7 +287,7 @@ public sealed class DetailOverlay : Overlay
         var stackGrid = new Grid();
         var scroll = new ScrollView { Content = content };
         stackGrid.Add(scroll);
-        _close = Ui.Icon("Dt_Close", "\uE711", L.T("ACT_CLOSE") + " (Esc)", Close,
+        _close = Ui.Icon("Dt_Close", Theme.GClose, L.T("ACT_CLOSE") + " (Esc)", Close,
             ink.IconButtonStyle);
         _close.HorizontalOptions = LayoutOptions.End;
         _close.VerticalOptions = LayoutOptions.Start;

@@ -179,9 +179,9 @@ public sealed class EditorOverlay : Overlay
         }
         col.Add(colRow);
         var photoRow = Ui.Row(12, 10);
-        _photo = Ui.ActionButton("Ed_Photo", "\uE91B", L.T("ED_PHOTO"), PickPhoto, "SecondaryButton", null);
+        _photo = Ui.ActionButton("Ed_Photo", Theme.GPhoto, L.T("ED_PHOTO"), PickPhoto, "SecondaryButton", null);
         photoRow.AddTo(_photo.WithProBadge(out _photoBadge));
-        _photoRemove = Ui.ActionButton("Ed_PhotoRemove", "\uE74D", L.T("ED_PHOTO_REMOVE"), RemovePhoto, "GhostButton", Theme.Muted);
+        _photoRemove = Ui.ActionButton("Ed_PhotoRemove", Theme.GDelete, L.T("ED_PHOTO_REMOVE"), RemovePhoto, "GhostButton", Theme.Muted);
         photoRow.AddTo(_photoRemove);
         col.Add(photoRow);
         form.Add(col);

@@ -52,8 +52,8 @@ public sealed class EventCard : Grid
 
         var lead = new HorizontalStackLayout { Spacing = 8, VerticalOptions = LayoutOptions.Center };
         lead.Add(new Label { Text = e.Emoji, FontSize = 26, VerticalOptions = LayoutOptions.Center });
-        if (Countdown.Repeats(e)) lead.Add(Ui.Glyph("\uE8EE", 13, ink.Muted));
-        if (e.Pinned) lead.Add(Ui.Glyph("\uE718", 13, ink.Muted));
+        if (Countdown.Repeats(e)) lead.Add(Ui.Glyph(Theme.GRepeat, 13, ink.Muted));
+        if (e.Pinned) lead.Add(Ui.Glyph(Theme.GPin, 13, ink.Muted));
         tile.Add(lead, 0, 0);
 
         _title = new Label
@@ -140,8 +140,8 @@ public sealed class EventCard : Grid
             Margin = new Thickness(0, 10, 10, 0),
         };
         var title = EventText.DisplayTitle(e);
-        actions.Add(Ui.Icon("Card_Edit_" + index, "\uE70F", L.F("ACT_EDIT_NAMED", title), edit, ink.IconButtonStyle, L.T("ACT_EDIT")));
-        actions.Add(Ui.Icon("Card_Del_" + index, "\uE74D", L.F("ACT_DELETE_NAMED", title), delete, ink.IconButtonStyle, L.T("ACT_DELETE")));
+        actions.Add(Ui.Icon("Card_Edit_" + index, Theme.GEdit, L.F("ACT_EDIT_NAMED", title), edit, ink.IconButtonStyle, L.T("ACT_EDIT")));
+        actions.Add(Ui.Icon("Card_Del_" + index, Theme.GDelete, L.F("ACT_DELETE_NAMED", title), delete, ink.IconButtonStyle, L.T("ACT_DELETE")));
         Add(actions);
 
         Apply(s);

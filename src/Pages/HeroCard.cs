@@ -128,7 +128,7 @@ public sealed class HeroCard : ContentView
         titleRow.Add(_title, 0, 0);
         if (e.Pinned)
         {
-            var pin = Ui.Glyph("\uE718", 14, ink.Muted);
+            var pin = Ui.Glyph(Theme.GPin, 14, ink.Muted);
             pin.VerticalOptions = LayoutOptions.Start;
             pin.Margin = new Thickness(0, _compact ? 6 : 9, 0, 0);
             titleRow.Add(pin, 1, 0);
@@ -158,7 +158,7 @@ public sealed class HeroCard : ContentView
         if (_compact)
         {
             // The chevron glyph is mirrored for right-to-left languages.
-            open = Ui.Icon("Hero_Open", L.IsRtl ? "\uE76B" : "\uE76C",
+            open = Ui.Icon("Hero_Open", L.IsRtl ? Theme.GChevronLeft : Theme.GChevronRight,
                 L.F("ACT_OPEN_NAMED", EventText.DisplayTitle(e)), () => { if (_event != null) _open(_event); }, ink.IconButtonStyle, L.T("ACT_OPEN"));
         }
         else

@@ -157,7 +157,7 @@ public sealed class HolidaysView : ContentView
         }
         else
         {
-            act = Ui.ActionButton("Ho_Add_" + h.Key, "\uE710", L.T("HO_ADD"),
+            act = Ui.ActionButton("Ho_Add_" + h.Key, Theme.GAdd, L.T("HO_ADD"),
                 () => _host.AddHoliday(h));
             ToolTipProperties.SetText(act, L.F("HO_ADD_DESC", NameOf(h)));
             SemanticProperties.SetDescription(act, L.F("HO_ADD_DESC", NameOf(h)));

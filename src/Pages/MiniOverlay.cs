@@ -62,7 +62,7 @@ public sealed class MiniOverlay : Grid, IModalLayer
             LineBreakMode = LineBreakMode.TailTruncation,
             VerticalOptions = LayoutOptions.Center,
         };
-        _exit = Ui.Icon("Mini_Exit", "\uE73F", L.T("MINI_EXIT"), Close, glass: true);
+        _exit = Ui.Icon("Mini_Exit", Theme.GBackToWindow, L.T("MINI_EXIT"), Close, glass: true);
         _exit.VerticalOptions = LayoutOptions.Center;
         titleRow.Add(_emoji, 0, 0);
         titleRow.Add(_title, 1, 0);

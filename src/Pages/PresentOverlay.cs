@@ -67,7 +67,7 @@ public sealed class PresentOverlay : Grid, IModalLayer
         mid.Add(_emoji); mid.Add(_title); mid.Add(_tiles); mid.Add(_today); mid.Add(_date);
         Add(mid);
 
-        _exit = Ui.Icon("Pr_Exit", "\uE73F", L.T("PR_EXIT"), Close, glass: true);
+        _exit = Ui.Icon("Pr_Exit", Theme.GBackToWindow, L.T("PR_EXIT"), Close, glass: true);
         _exit.HorizontalOptions = LayoutOptions.End; _exit.VerticalOptions = LayoutOptions.Start;
         _exit.Margin = new Thickness(0, 18, 18, 0); _exit.WidthRequest = 44; _exit.HeightRequest = 44;
         Add(_exit);

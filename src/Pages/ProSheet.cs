@@ -43,7 +43,7 @@ public sealed class ProSheet : Overlay
             ColumnDefinitions = { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) },
             ColumnSpacing = 10, Margin = new Thickness(0, 0, 36, 0),
         };
-        var crown = Ui.Glyph("\uE735", 22, Theme.ProGold);
+        var crown = Ui.Glyph(Theme.GStarFill, 22, Theme.ProGold);
         crown.VerticalOptions = LayoutOptions.Start; crown.Margin = new Thickness(0, 3, 0, 0);
         titleRow.Add(crown, 0, 0);
         _title = new Label
@@ -56,7 +56,7 @@ public sealed class ProSheet : Overlay
         _tagline = new Label { FontSize = 14, TextColor = Theme.OnGradientMuted, LineBreakMode = LineBreakMode.TailTruncation };
         brand.Add(_tagline);
         head.Add(brand);
-        _close = Ui.Icon("Pro_Close", "\uE711", L.T("ACT_CLOSE") + " (Esc)", Close, glass: true);
+        _close = Ui.Icon("Pro_Close", Theme.GClose, L.T("ACT_CLOSE") + " (Esc)", Close, glass: true);
         _close.HorizontalOptions = LayoutOptions.End; _close.VerticalOptions = LayoutOptions.Start;
         _close.Margin = new Thickness(0, -10, -10, 0);
         head.Add(_close);
@@ -76,7 +76,7 @@ public sealed class ProSheet : Overlay
                 ColumnDefinitions = { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) },
                 ColumnSpacing = 12,
             };
-            row.Add(Ui.Glyph("\uE73E", 14, Theme.Success), 0, 0);
+            row.Add(Ui.Glyph(Theme.GCheck, 14, Theme.Success), 0, 0);
             row.Add(new Label
             {
                 AutomationId = "Pro_F" + (i + 1),

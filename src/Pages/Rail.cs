@@ -30,7 +30,7 @@ public sealed class Rail : Grid
             StrokeThickness = 0,
             StrokeShape = Theme.Round(10),
             Background = Palette.Brush(1),
-            Content = Ui.Glyph("\uE916", 16, Colors.White),
+            Content = Ui.Glyph(Theme.GClock, 16, Colors.White),
             VerticalOptions = LayoutOptions.Center,
         };
 
@@ -54,10 +54,10 @@ public sealed class Rail : Grid
         VerticalStackLayout column = new() { Spacing = 4 };
         (string Key, string Glyph, string Tag)[] nav =
         [
-            ("countdowns", "\uE916", "NAV_COUNTDOWNS"),
-            ("timeline", "\uE81C", "NAV_TIMELINE"),
-            ("holidays", "\uE787", "NAV_HOLIDAYS"),
-            ("settings", "\uE713", "NAV_SETTINGS"),
+            ("countdowns", Theme.GClock, "NAV_COUNTDOWNS"),
+            ("timeline", Theme.GHistory, "NAV_TIMELINE"),
+            ("holidays", Theme.GCalendar, "NAV_HOLIDAYS"),
+            ("settings", Theme.GSettings, "NAV_SETTINGS"),
         ];
         foreach ((string key, string glyph, string tag) in nav)
         {
@@ -72,7 +72,7 @@ public sealed class Rail : Grid
 
         // Pro lives outside _items, so SetActive never highlights it; "pro" as a key has no effect
         // there.
-        _pro = MakeItem("Nav_Pro", "\uE735", ProText(), openPro);
+        _pro = MakeItem("Nav_Pro", Theme.GStarFill, ProText(), openPro);
         _pro.Key = "pro";
         _pro.Glyph.TextColor = Theme.ProGold;
         this.Add(_pro.Root, 0, 2);

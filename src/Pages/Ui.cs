@@ -42,7 +42,7 @@ public static class Ui
         var l = new Label
         {
             Text = glyph,
-            FontFamily = "Segoe MDL2 Assets",
+            FontFamily = Theme.IconFont,
             FontSize = size,
             TextColor = color ?? Theme.Muted,
             InputTransparent = true,
@@ -124,7 +124,7 @@ public static class Ui
     {
         var b = Make(style, id, text, onClick);
         // Same icon font as Glyph, so glyph strings are interchangeable between both helpers.
-        b.ImageSource = new FontImageSource { Glyph = glyph, FontFamily = "Segoe MDL2 Assets", Size = 14, Color = glyphColor ?? Theme.Text };
+        b.ImageSource = new FontImageSource { Glyph = glyph, FontFamily = Theme.IconFont, Size = 14, Color = glyphColor ?? Theme.Text };
         // Image to the left with 8 of spacing before the label, keeping glyph and text on one
         // line.
         b.ContentLayout = new Button.ButtonContentLayout(Button.ButtonContentLayout.ImagePosition.Left, 8);
