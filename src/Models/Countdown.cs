@@ -41,7 +41,7 @@ namespace Until.Models
                     tiles.Add(new TileValue(TileUnit.Days, d));
                     break;
                 case UnitsMode.YearsMonthsDays:
-                    var (yy, mm, dd, _2) = DateMath.Calendar(from, to);
+                    var (yy, mm, dd, _) = DateMath.Calendar(from, to);
                     tiles.Add(new TileValue(TileUnit.Years, yy));
                     tiles.Add(new TileValue(TileUnit.Months, mm));
                     tiles.Add(new TileValue(TileUnit.Days, dd));

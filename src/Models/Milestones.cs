@@ -22,8 +22,7 @@ public static class Milestones
 
         if (m.Past)
         {
-            var target = m.Target;
-            var startDay = target.Date;
+            var startDay = m.Target.Date;
             foreach (int mark in DayMarks)
                 list.Add(new Milestone(MilestoneKind.NthDay, mark, startDay.AddDays(dayOne ? mark - 1 : mark)));
             // Only long-running events get the bigger marks.

@@ -379,7 +379,7 @@ public sealed class CountdownsView : ContentView
         int saved = EventStore.Count;
         _count.Text = ProManager.IsPro
             ? L.P("N_COUNTDOWNS", saved)
-            : L.F("COUNT_OF_LIMIT", Fmt.Number(saved), Fmt.Number(10L));
+            : L.F("COUNT_OF_LIMIT", Fmt.Number(saved), Fmt.Number(EventStore.FreeLimit));
 
         bool empty = saved == 0;
         _empty.IsVisible = empty;

@@ -282,7 +282,7 @@ public sealed class DetailOverlay : Overlay
         var content = new VerticalStackLayout { Spacing = 0 };
         content.Children.Add(_banner);
         content.Children.Add(body);
-        ((VisualElement)content).SizeChanged += (_, _) => { if (IsOpen) Dispatcher.Dispatch(Fit); };
+        content.SizeChanged += (_, _) => { if (IsOpen) Dispatcher.Dispatch(Fit); };
 
         var stackGrid = new Grid();
         var scroll = new ScrollView { Content = content };
@@ -364,8 +364,7 @@ public sealed class DetailOverlay : Overlay
         }
 
         // Anniversary count when a starting year is known; past events show the time since instead.
-        int? turns = e.SinceYear != null && m.Turns is int t && t > 0 ? t : null;
-        string? sinceLine = turns is int tn ? Fmt.Turns(e, tn) : null;
+        string? sinceLine = e.SinceYear != null && m.Turns is int turns && turns > 0 ? Fmt.Turns(e, turns) : null;
         if (m.Past) sinceLine = EventText.SinceLine(m, now);
         // The label sits inside its chip Border, so hiding the parent hides the whole chip rather
         // than leaving an empty pill.
@@ -479,7 +478,7 @@ public sealed class DetailOverlay : Overlay
         for (int i = 0; i < marks.Count; i++)
         {
             var x = marks[i];
-            var index = x.Kind switch
+            var name = x.Kind switch
             {
                 MilestoneKind.DMinus => L.F("MS_DMINUS", x.N),
                 MilestoneKind.Halfway => L.T("MS_HALFWAY"),
@@ -495,7 +494,7 @@ public sealed class DetailOverlay : Overlay
             var color = past ? Theme.Faint : x.Date == today ? Theme.Accent : Theme.Text;
 
             doc.Spans.Add(new Span { Text = marker + "  ", TextColor = past ? Theme.Success : Theme.Accent });
-            doc.Spans.Add(new Span { Text = index, TextColor = color, FontAttributes = FontAttributes.Bold });
+            doc.Spans.Add(new Span { Text = name, TextColor = color, FontAttributes = FontAttributes.Bold });
             doc.Spans.Add(new Span { Text = "  ·  " + Fmt.DateText(x.Date) + "  ·  " + inDays, TextColor = past ? Theme.Faint : Theme.Muted });
             if (i < marks.Count - 1)
                 doc.Spans.Add(new Span { Text = "\n" });

@@ -127,8 +127,7 @@ public sealed class EditorOverlay : Overlay
         foreach (var (r, key, label) in new (Repeat, string, string)[]
         { (Repeat.None, "none", "REPEAT_NONE"), (Repeat.Daily, "daily", "REPEAT_DAILY"), (Repeat.Weekly, "weekly", "REPEAT_WEEKLY"), (Repeat.Monthly, "monthly", "REPEAT_MONTHLY"), (Repeat.Yearly, "yearly", "REPEAT_YEARLY") })
         {
-            var rr = r;
-            var chip = Ui.Chip("Ed_Rep_" + key, L.T(label), false, () => SetRepeat(rr));
+            var chip = Ui.Chip("Ed_Rep_" + key, L.T(label), false, () => SetRepeat(r));
             _repChips[r] = chip;
             repRow.AddTo(chip);
         }
@@ -141,8 +140,7 @@ public sealed class EditorOverlay : Overlay
         var catRow = Ui.Row(8, 8);
         foreach (var c in Categories.All)
         {
-            var ci = c;
-            var chip = Ui.Chip("Ed_Cat_" + c.Key, $"{c.Emoji}  {L.T(c.NameKey)}", false, () => SetCategory(ci));
+            var chip = Ui.Chip("Ed_Cat_" + c.Key, $"{c.Emoji}  {L.T(c.NameKey)}", false, () => SetCategory(c));
             _catChips[c.Key] = chip;
             catRow.AddTo(chip);
         }
@@ -212,9 +210,8 @@ public sealed class EditorOverlay : Overlay
         var remGroup = new VerticalStackLayout { Spacing = 10 };
         remGroup.Add(Ui.Styled("MutedLabel", L.T("ED_REMINDERS")));
         var remRow = Ui.Row(8, 8);
-        foreach (var off in ReminderPlanner.Offsets)
+        foreach (var o in ReminderPlanner.Offsets)
         {
-            var o = off;
             var chip = Ui.Chip("Ed_Rem_" + o, ReminderPlanner.OffsetLabel(o, true), false, () => ToggleReminder(o));
             _remChips[o] = chip;
             remRow.AddTo(chip);

@@ -278,9 +278,8 @@ public static class EventText
             }
         }
 
-        var prior = e.SinceYear;
         // The anniversary count appears only when a since-year is set and the count is positive.
-        var turns = prior is not null
+        var turns = e.SinceYear is not null
             && m.Turns is { } n && n > 0
             ? Fmt.Turns(e, n) : null;
 

@@ -142,7 +142,7 @@ public sealed class HeroCard : ContentView
             FontSize = 14,
             TextColor = ink.Muted,
             IsVisible = Countdown.Repeats(e),
-            Text = "· " + Until.Services.Fmt.RepeatText(e),
+            Text = "· " + Fmt.RepeatText(e),
             LineBreakMode = LineBreakMode.TailTruncation,
             MaxLines = 1,
         };
@@ -237,13 +237,12 @@ public sealed class HeroCard : ContentView
             _bg.Add(stack);
         }
 
-        Border border = new()
+        Content = new Border
         {
             Style = Theme.S("GradientBorder"),
             StrokeShape = Theme.Round(22),
             Content = _bg,
         };
-        Content = border;
     }
 
     void SizeTiles()
@@ -304,7 +303,7 @@ public sealed class HeroCard : ContentView
         }
 
         // Anniversary text shows only when a since-year is set and the count is at least one.
-        string? since = e.SinceYear != null && m.Turns is int t1 && t1 > 0 ? Fmt.Turns(e, t1) : null;
+        string? since = e.SinceYear != null && m.Turns is int turns && turns > 0 ? Fmt.Turns(e, turns) : null;
         // Once the event is past, the elapsed-time line replaces any anniversary text.
         if (m.Past) since = EventText.SinceLine(m, now);
         _turns.IsVisible = since != null;

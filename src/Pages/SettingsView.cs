@@ -41,14 +41,12 @@ public sealed class SettingsView : ContentView
         var display = new VerticalStackLayout { Spacing = 12 };
         display.Add(Ui.Styled("MutedLabel", L.T("ST_UNITS")));
         var unitRow = Ui.Row(8, 8);
-        foreach (var (key, label) in new[]
+        foreach (var (k, label) in new[]
         {
             ("auto", "UNITS_AUTO"), ("days", "UNITS_DAYS"), ("weeks", "UNITS_WEEKS"),
             ("months", "UNITS_MONTHS"), ("ymd", "UNITS_YMD"), ("hours", "UNITS_HOURS"),
         })
         {
-            // A copy per pass so each chip's callback keeps its own key.
-            var k = key;
             var chip = Ui.Chip("St_Units_" + k, L.T(label), Settings.UnitKey(Settings.Units) == k,
                 () => SetUnits(k));
             _unitChips[k] = chip;
@@ -319,7 +317,7 @@ public sealed class SettingsView : ContentView
             _ready = was;
         }
         _proStatus.Text = pro ? L.T("ST_PRO_ACTIVE")
-            : L.F("ST_PRO_FREE", Fmt.Number(EventStore.Count), Fmt.Number(10L));
+            : L.F("ST_PRO_FREE", Fmt.Number(EventStore.Count), Fmt.Number(EventStore.FreeLimit));
         _subscribe.IsVisible = !pro;
         RefreshNotifications();
     }

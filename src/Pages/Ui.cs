@@ -146,17 +146,13 @@ public static class Ui
     }
 
     // The PRO pill.
-    public static Border ProChip()
+    public static Border ProChip() => new()
     {
-        var b = new Border
-        {
-            Style = Theme.S("ProChipBorder"),
-            Content = new Label { Text = "PRO", Style = Theme.S("ProChipText") },
-            HorizontalOptions = LayoutOptions.Start,
-            VerticalOptions = LayoutOptions.Center,
-        };
-        return b;
-    }
+        Style = Theme.S("ProChipBorder"),
+        Content = new Label { Text = "PRO", Style = Theme.S("ProChipText") },
+        HorizontalOptions = LayoutOptions.Start,
+        VerticalOptions = LayoutOptions.Center,
+    };
 
     /// <summary>Wraps a button with the PRO pill overlaid on its right edge,
     /// inset by the button's own padding. Returns the Grid to embed;
@@ -217,16 +213,12 @@ public static class Ui
     }
 
     // Standard surface card.
-    public static Border Card(View content, double padding = 20)
+    public static Border Card(View content, double padding = 20) => new()
     {
-        var b = new Border
-        {
-            Style = Theme.S("CardBorder"),
-            Padding = padding,
-            Content = content,
-        };
-        return b;
-    }
+        Style = Theme.S("CardBorder"),
+        Padding = padding,
+        Content = content,
+    };
 
     public static Border Panel(string? title, View content, View? trailing = null)
     {
