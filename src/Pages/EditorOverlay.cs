@@ -535,10 +535,10 @@ public sealed class EditorOverlay : Overlay
 
         foreach (var kv in _remChips) Ui.SetChip(kv.Value, _draft.Reminders.Contains(kv.Key));
 
-        var on = Theme.S("EmojiButtonOn"); var raster = Theme.S("EmojiButton");
+        var on = Theme.S("EmojiButtonOn"); var off = Theme.S("EmojiButton");
         foreach (var b in _emojiButtons)
         {
-            var style = b.Text == _draft.Emoji ? on : raster;
+            var style = b.Text == _draft.Emoji ? on : off;
             // The style is assigned only when it changes, which avoids restyling every symbol
             // button on each refresh.
             if (!ReferenceEquals(b.Style, style)) b.Style = style;

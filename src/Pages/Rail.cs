@@ -61,11 +61,9 @@ public sealed class Rail : Grid
         ];
         foreach ((string key, string glyph, string tag) in nav)
         {
-            // A per-iteration copy keeps each lambda bound to its own key when it runs later.
-            string captured = key;
-            Item item = MakeItem("Nav_" + Cap(captured), glyph, L.T(tag), () => navigate(captured));
-            item.Key = captured;
-            _items[captured] = item;
+            Item item = MakeItem("Nav_" + Cap(key), glyph, L.T(tag), () => navigate(key));
+            item.Key = key;
+            _items[key] = item;
             column.Add(item.Root);
         }
         this.Add(new ScrollView { Content = column, VerticalScrollBarVisibility = ScrollBarVisibility.Never }, 0, 1);

@@ -236,10 +236,9 @@ public static class DataPorter
             Gradient = gradient++ % Palette.Count
         };
         if (ourId != null) e.Id = ourId;
-        var keys = p.Keys.ToArray();
         // The presence of any X-UNTIL field shows the file came from this app. Fields it omits are
         // then meant to be cleared, not kept from the prior copy.
-        bool meta = keys.Any(k => k.StartsWith("X-UNTIL-", StringComparison.OrdinalIgnoreCase));
+        bool meta = p.Keys.Any(k => k.StartsWith("X-UNTIL-", StringComparison.OrdinalIgnoreCase));
         e.Title = Clip(title, 60);
         e.Date = date;
         e.AllDay = allDay;
@@ -366,16 +365,16 @@ public static class DataPorter
         {
             // COUNT=n means the last occurrence is index n-1. For example, COUNT=3 daily from the
             // 1st ends on the 3rd.
-            var final = limit is long n2 ? Nth(n2 - 1) : DateTime.MaxValue;
+            var final = limit is long count ? Nth(count - 1) : DateTime.MaxValue;
             // A weekly rule with n BYDAY weekdays has n occurrences in every 7 days from the start,
             // so the last one is match (COUNT-1)%n + 1 from the first day of week (COUNT-1)/n. For
             // example, MO,WE,FR with COUNT=5 from a Monday ends on the second week's Wednesday.
             var weekdays = freq == Repeat.Weekly && interval == 1 && parts.TryGetValue("BYDAY", out var bd)
                 ? bd.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => Array.IndexOf(WeekdayCodes, x)).Where(x => x >= 0).Distinct().ToList() : [];
-            if (limit is long n3 && weekdays.Count > 1)
+            if (limit is not null && weekdays.Count > 1)
             {
-                final = Nth((n3 - 1) / weekdays.Count);
-                for (long r = (n3 - 1) % weekdays.Count; final != DateTime.MaxValue; final = final.AddDays(1))
+                final = Nth((limit.Value - 1) / weekdays.Count);
+                for (long r = (limit.Value - 1) % weekdays.Count; final != DateTime.MaxValue; final = final.AddDays(1))
                     if (weekdays.Contains((int)final.DayOfWeek) && r-- == 0) break;
             }
             // UNTIL only shortens the series. The loop finds the last index whose occurrence is

@@ -24,7 +24,7 @@ public static class LegacyDates
         var s = (text ?? "").Trim();
         if (s.Length == 0) return null;
         int minYear = now.Year - 30, maxYear = now.Year + 80;
-        static bool Plausible(DateTime p, int n2, int x) => p.Year >= n2 && p.Year <= x;
+        static bool Plausible(DateTime p, int min, int max) => p.Year >= min && p.Year <= max;
 
         if (DateTime.TryParseExact(s, "yyyy-MM-dd",
                 writer, DateTimeStyles.None, out var e) && Plausible(e, minYear, maxYear))
