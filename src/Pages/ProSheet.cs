@@ -135,7 +135,7 @@ public sealed class ProSheet : Overlay
         _reasonBox.IsVisible = !pro && _reasonKey is not null;
         if (_reasonKey is not null) _reason.Text = L.T(_reasonKey);
         // The web price is fixed here rather than fetched from a store.
-        _price.Text = L.F("PRO_WEB_PRICE_FMT", "$9.99");
+        _price.Text = L.F("PRO_WEB_PRICE_FMT", WebLicense.Price);
         // Key entry is offered only to free users; once Pro these controls disappear.
         _keyLabel.IsVisible = _keyEntry.IsVisible = _activate.IsVisible = !pro;
         _price.IsVisible = !pro;

@@ -134,7 +134,7 @@ public sealed class SettingsView : ContentView
         var data = new VerticalStackLayout { Spacing = 12 };
         data.Add(Ui.Styled("MutedLabel", L.T("ST_DATA_SUB")));
         var dataRow = Ui.Row(14, 12);
-        foreach (var (id, label, action) in new (string id, string key, Action act)[]
+        foreach (var (id, label, action) in new (string id, string label, Action action)[]
         {
             ("St_Export", "ST_EXPORT", () => _host.ExportBackup()),
             ("St_Import", "ST_IMPORT", () => _host.ImportBackup()),

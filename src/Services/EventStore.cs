@@ -184,7 +184,7 @@ public static class EventStore
         // An unreadable old date falls back to today.
         DateTime date = LegacyDates.ParseV1Date(Str("Date"), now) ?? now.Date;
         int grad = 0;
-        if (int.TryParse(Str("Color"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int ci)) grad = ci;
+        if (int.TryParse(Str("Color"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int color)) grad = color;
         string? id = Str("Id");
         string raw = (Str("Title") ?? "").Trim();
         return new CountEvent
