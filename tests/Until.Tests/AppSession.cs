@@ -20,6 +20,11 @@ public sealed class AppSession : IDisposable
     readonly TextWriter _console = Console.Out;
     readonly bool _keep;
 
+    // The host's loop waits on the test's own thread, which xunit takes from the thread pool. On a
+    // machine with two cores that leaves one pool thread for the app's file work, which then waits
+    // half a second for the pool to grow, so the pool starts with a few more.
+    static AppSession() => ThreadPool.SetMinThreads(8, 8);
+
     public AppSession(string? data = null, params CountEvent[] seed)
     {
         _keep = data != null;
